@@ -1,0 +1,7 @@
+namespace CalValLib;
+
+public interface IAsyncDelayer
+{
+    Task Delay(TimeSpan timeSpan, CancellationToken ct);
+    Task Delay(TimeSpan timeSpan); 
+}

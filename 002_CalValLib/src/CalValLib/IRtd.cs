@@ -1,0 +1,9 @@
+namespace CalValLib;
+
+public interface IRtd
+{
+    Task<double[]> GetAveragedRtdCountsAsync(CancellationToken ct);
+
+    void Enable();
+    void Disable();
+}

@@ -1,0 +1,7 @@
+namespace CalValLib;
+
+public interface IScannerFactory
+{
+    IScanner CreateScanner(ScannerConfig config);
+    IRtd CreateRtdScanner(ScannerConfig config);
+}

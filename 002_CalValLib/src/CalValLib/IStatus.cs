@@ -1,0 +1,7 @@
+namespace CalValLib;
+
+public interface IStatus
+{
+    string ToString();
+    string ToLogString();
+}

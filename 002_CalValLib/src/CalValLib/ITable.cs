@@ -1,0 +1,6 @@
+namespace CalValLib;
+
+public interface ITable
+{
+    int NumRows { get; } 
+}

@@ -1,0 +1,10 @@
+namespace CalValLib
+{
+    public enum LogLevel
+    {
+        Debug,
+        Info,
+        Warning,
+        Error
+    }
+}

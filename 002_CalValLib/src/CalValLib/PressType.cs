@@ -1,0 +1,9 @@
+namespace CalValLib;
+
+public enum PressType
+{
+	Undefined, 
+	Differential,
+	Absolute,
+	Gauge
+}
