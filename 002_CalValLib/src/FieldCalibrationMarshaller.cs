@@ -79,6 +79,8 @@ public class FieldCalibrationMarshaller : Marshaller
         await Task.WhenAll(tasks);
     }
 
+    public override void ProcessData(string path) => throw new NotSupportedException();
+
     public override void InitializeDevices()
     {
         base.InitializeDevices();

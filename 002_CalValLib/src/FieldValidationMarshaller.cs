@@ -82,6 +82,8 @@ public class FieldValidationMarshaller : Marshaller
     //*********************************************************************************************************************************
 
 
+    public override Task ProcessDataAsync() => throw new NotSupportedException();
+
     public override void ProcessData(string path)
     {
         Logger.LogLine(LogLevel.Debug, "Val", "Enter ProcessData");

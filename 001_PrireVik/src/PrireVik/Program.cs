@@ -148,7 +148,7 @@ public class Program
             }
             catch (Exception e)
             {
-                Logger.LogLine(LogLevel.Warn, nameof(Main), "Could not get original settings: " + e.Message);
+                Logger.LogLine(LogLevel.Warning, nameof(Main), "Could not get original settings: " + e.Message);
             }
 
             cancelationTokenSource = new CancellationTokenSource();

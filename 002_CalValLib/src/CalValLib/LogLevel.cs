@@ -2,6 +2,7 @@ namespace CalValLib
 {
     public enum LogLevel
     {
+        Trace,
         Debug,
         Info,
         Warning,

@@ -101,6 +101,8 @@ public class CalibrationMarshaller : MultiTempMarshaller
 
     }
 
+    public override void ProcessData(string path) => throw new NotSupportedException();
+
     public override void InitializeDevices()
     {
         base.InitializeDevices();

@@ -151,6 +151,7 @@ public class PointStatusEvent : IStatus
         MaxPoint = max;
         Value = 0;
     }
+    public string ToLogString() => $"Point {Point}/{MaxPoint}: {Value}";
     public override string ToString() => JsonSerializer.Serialize<PointStatusEvent>(this);
 }
 public class PressurePointStatusEvent : PointStatusEvent

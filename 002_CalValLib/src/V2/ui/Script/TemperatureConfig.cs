@@ -25,6 +25,11 @@ public class TemperatureConfig : IConfig
         return 0;
     }
 
+    public T Get<T>(string key)
+    {
+        throw new NotImplementedException();
+    }
+
     public void Save()
     {
     }

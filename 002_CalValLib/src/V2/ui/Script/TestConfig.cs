@@ -26,6 +26,11 @@ public class TestConfig : IConfig
             return 0;
         }
 
+        public T Get<T>(string key)
+        {
+            throw new NotImplementedException();
+        }
+
         public void Save()
         {
             JsonSerializerOptions options = new JsonSerializerOptions {WriteIndented = true};

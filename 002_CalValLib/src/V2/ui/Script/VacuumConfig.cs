@@ -24,6 +24,11 @@ public class VacuumConfig : IConfig
         return 0;
     }
 
+    public T Get<T>(string key)
+    {
+        throw new NotImplementedException();
+    }
+
     public void Save()
     {
     }
