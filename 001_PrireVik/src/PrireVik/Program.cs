@@ -153,7 +153,7 @@ public class Program
 
             cancelationTokenSource = new CancellationTokenSource();
 
-            status = new UiEvents(connection);
+            status ??= new UiEvents(connection);
 
             if (caltasks.Manual)
             {
@@ -190,7 +190,7 @@ public class Program
 
             if (caltasks.DoCalibrate && calMarshaller != null)
             {
-                status = new UiEvents(connection);
+                status ??= new UiEvents(connection);
 
                 try
                 {
@@ -205,7 +205,7 @@ public class Program
 
             if (caltasks.DoValidate && valMarshaller != null)
             {
-                status = new UiEvents(connection);
+                status ??= new UiEvents(connection);
                 try
                 {
                     valMarshaller.InitializeDevices();
@@ -220,7 +220,7 @@ public class Program
             //only when doing a full cal & validate might the user be prompted to re-test a device
             if (caltasks.DoCalibrate && caltasks.DoValidate)
             {
-                status = new UiEvents(connection);
+                status ??= new UiEvents(connection);
                 Status.Update(nameof(Main), new FinishedStatusEvent());
                 var restore = await PostProcess.WaitForTestResponseAsync(cancelationTokenSource.Token);
 
