@@ -32,8 +32,10 @@ public abstract class Schedule : IEnumerable<float>
 
     public abstract void UpdatePoints();
 
+    // each walk through the schedule starts at its first point
     public IEnumerator<float> GetEnumerator()
     {
+        CurrentNdx = 0;
         return ((IEnumerable<float>)points).GetEnumerator();
     }
 
