@@ -11,12 +11,6 @@ public class StaticEvents;
 [Collection(nameof(StaticEvents))]
 public class DynamicTempDwellJob
 {
-    private class NoDelay : IAsyncDelayer
-    {
-        public Task Delay(TimeSpan timeSpan, CancellationToken ct) => Task.CompletedTask;
-        public Task Delay(TimeSpan timeSpan) => Task.CompletedTask;
-    }
-
     [Fact]
     public async Task TheDwellEndsOnceTheRtdTemperaturesAreStable()
     {
@@ -27,7 +21,7 @@ public class DynamicTempDwellJob
         var oven = new OvenFactory().CreateOven(config);
         // the strategy reads the RTDs a minute apart; here without the wait
         var strategy = ((AutomaticOven)oven).Strategy;
-        strategy.GetType().GetField("delayer", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(strategy, new NoDelay());
+        strategy.GetType().GetField("delayer", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(strategy, new RecordingDelayer());
         oven.ScheduleSet(config.Temperatures!.CalTemperatures);
         oven.Enable();
 
