@@ -90,7 +90,7 @@ public class FieldValidationJob
         run.Start("""{"DoValidate":true}""");
         await run.FinishAsync();
 
-        var summary = JsonSerializer.Deserialize<JsonElement>(run.Events("summaryEvent").Single()).GetProperty("modules");
+        var summary = run.Summary();
         // the 0.01 psi offset of every second channel is 0.1 %FS of 10 psi, over the 0.04 tolerance
         Assert.False(summary[0].GetProperty("passed").GetBoolean());
         Assert.Equal(24, summary[0].GetProperty("number_failed_points").GetInt32());
@@ -118,7 +118,7 @@ public class CalibrateValidateRestoreJob
 
         Assert.Contains("""{"testStatus":"finished"}""", run.Events("statusEvent"));
         // the calibration took the offsets out, so both pass
-        var summary = JsonSerializer.Deserialize<JsonElement>(run.Events("summaryEvent").Single()).GetProperty("modules");
+        var summary = run.Summary();
         Assert.All(summary.EnumerateArray(), m => Assert.True(m.GetProperty("passed").GetBoolean()));
         // 101 had no Fc file when received, so its field calibration is reset; 102 keeps its new one
         Assert.Equal(new[] { "CAL 16 0 0.0001", "SAVE CAL", "RESET FC", "SAVE FC" }, run.Scanner(101).Received
@@ -166,7 +166,7 @@ public class MultiTempValidationJob
         run.Start("""{"DoValidate":true,"MultiTemp":true}""");
         await run.FinishAsync();
 
-        var summary = JsonSerializer.Deserialize<JsonElement>(run.Events("summaryEvent").Single()).GetProperty("modules");
+        var summary = run.Summary();
         Assert.Equal(32, summary[0].GetProperty("number_failed_points").GetInt32());
         var csv = File.ReadAllLines(Path.Combine(run.Output, "Val_202.csv"));
         Assert.Equal(2, csv.Count(l => l.StartsWith("2,20.0000,")));
@@ -190,7 +190,7 @@ public class AbsoluteScannersJob
         // the absolute scanner is zeroed to the barometric pressure read at vent, the gauge one by CALZ
         Assert.Contains("MCALB 14.5", run.Scanner(301).Received);
         Assert.Contains("CALZ", run.Scanner(302).Received);
-        var summary = JsonSerializer.Deserialize<JsonElement>(run.Events("summaryEvent").Single()).GetProperty("modules");
+        var summary = run.Summary();
         Assert.All(summary.EnumerateArray(), m => Assert.True(m.GetProperty("passed").GetBoolean()));
         Assert.Contains("<Target>14</Target>", File.ReadAllText(Path.Combine(run.Output, "Log", "Val_301.xml")));
     }

@@ -81,6 +81,9 @@ public sealed class ProgramRun : IDisposable
     // the value of each event of that name, as the front end reads it
     public List<string> Events(string name) => Events().Where(e => e.StartsWith(name + " ")).Select(Value).ToList();
 
+    // the modules of the validation summary
+    public JsonElement Summary() => JsonSerializer.Deserialize<JsonElement>(Events("summaryEvent").Single()).GetProperty("modules");
+
     private static string Value(string line)
     {
         var value = JsonSerializer.Deserialize<JsonElement>(line[(line.IndexOf(' ') + 1)..]);
