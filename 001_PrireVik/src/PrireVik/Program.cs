@@ -126,122 +126,128 @@ public class Program
             var logger = new FileLogger(caltasks.Directories.Logpath + "/" + appName + ".log",
                 (LogLevel)Enum.Parse(typeof(LogLevel), testCfg.LogLevel));
 
-            //report the app version
-            var assembly = Assembly.GetExecutingAssembly();
-
-            var attribute = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>();
-
-            if (attribute != null)
-            {
-                var version = attribute.InformationalVersion;
-                Logger.LogLine(LogLevel.Info, nameof(Main), "Starting CalExpress Version " + version);
-                Logger.LogLine(LogLevel.Trace, nameof(Main), "Verbose logging enabled");
-            }
-
-            foreach (var name in assembly.GetReferencedAssemblies())
-                if (name.Name != null && name.Name.Equals("CalValLib"))
-                    Logger.LogLine(LogLevel.Info, nameof(Main), $"{name.Name} Version={name.Version}");
-
             try
             {
-                GetOriginalSettings(caltasks.Directories.AsReceivedPath, testCfg.Scanners);
-            }
-            catch (Exception e)
-            {
-                Logger.LogLine(LogLevel.Warning, nameof(Main), "Could not get original settings: " + e.Message);
-            }
+                //report the app version
+                var assembly = Assembly.GetExecutingAssembly();
 
-            cancelationTokenSource = new CancellationTokenSource();
+                var attribute = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>();
 
-            status ??= new UiEvents(connection);
-
-            if (caltasks.Manual)
-            {
-                Logger.LogLine(LogLevel.Trace, nameof(Main), "Modifying running config for manual test...");
-                Logger.LogLine(LogLevel.Trace, nameof(Main), "Clearing calibrator list...");
-
-                testCfg.Calibrators.Clear();
-
-                Logger.LogLine(LogLevel.Trace, nameof(Main),
-                    "Stripping out calibrator refences and neutering range id in port configs...");
-
-                foreach (var scannerConfig in testCfg.Scanners)
-                foreach (var portConfig in scannerConfig.PortRanges)
+                if (attribute != null)
                 {
-                    portConfig.RangeId = 1;
-                    portConfig.CalibratorId = "unknown";
+                    var version = attribute.InformationalVersion;
+                    Logger.LogLine(LogLevel.Info, nameof(Main), "Starting CalExpress Version " + version);
+                    Logger.LogLine(LogLevel.Trace, nameof(Main), "Verbose logging enabled");
                 }
 
-                testCfg.Save(caltasks.Directories.Logpath, "_manual");
-            }
-            else
-            {
-                testCfg.Save(caltasks.Directories.Logpath);
-            }
-
-            Logger.LogLine(LogLevel.Info, nameof(Main), "\n" + testCfg.List());
-
-            calMarshaller = caltasks.DoCalibrate
-                ? marshallerFactory.CreateCalibrationMarshaller(testCfg, caltasks.MultiTemp, caltasks.Manual)
-                : null;
-            valMarshaller = caltasks.DoValidate
-                ? marshallerFactory.CreateValidationMarshaller(testCfg, caltasks.MultiTemp, true, caltasks.Manual)
-                : null;
-
-            if (caltasks.DoCalibrate && calMarshaller != null)
-            {
-                status ??= new UiEvents(connection);
+                foreach (var name in assembly.GetReferencedAssemblies())
+                    if (name.Name != null && name.Name.Equals("CalValLib"))
+                        Logger.LogLine(LogLevel.Info, nameof(Main), $"{name.Name} Version={name.Version}");
 
                 try
                 {
-                    calMarshaller.InitializeDevices();
-                    await CalProcess(calMarshaller, caltasks.Directories, cancelationTokenSource.Token);
+                    GetOriginalSettings(caltasks.Directories.AsReceivedPath, testCfg.Scanners);
                 }
                 catch (Exception e)
                 {
-                    Logger.LogLine(LogLevel.Info, nameof(Main), "CalProcess exited early: " + e.Message);
+                    Logger.LogLine(LogLevel.Warning, nameof(Main), "Could not get original settings: " + e.Message);
                 }
-            }
 
-            if (caltasks.DoValidate && valMarshaller != null)
-            {
+                cancelationTokenSource = new CancellationTokenSource();
+
                 status ??= new UiEvents(connection);
-                try
-                {
-                    valMarshaller.InitializeDevices();
-                    await ValProcess(valMarshaller, caltasks.Directories, cancelationTokenSource.Token);
-                }
-                catch (Exception e)
-                {
-                    Logger.LogLine(LogLevel.Info, nameof(Main), "ValProcess exited early: " + e.Message);
-                }
-            }
 
-            //only when doing a full cal & validate might the user be prompted to re-test a device
-            if (caltasks.DoCalibrate && caltasks.DoValidate)
-            {
-                status ??= new UiEvents(connection);
-                Status.Update(nameof(Main), new FinishedStatusEvent());
-                var restore = await PostProcess.WaitForTestResponseAsync(cancelationTokenSource.Token);
+                if (caltasks.Manual)
+                {
+                    Logger.LogLine(LogLevel.Trace, nameof(Main), "Modifying running config for manual test...");
+                    Logger.LogLine(LogLevel.Trace, nameof(Main), "Clearing calibrator list...");
 
-                if (valMarshaller != null)
-                    foreach (var sensor in valMarshaller.Devices)
+                    testCfg.Calibrators.Clear();
+
+                    Logger.LogLine(LogLevel.Trace, nameof(Main),
+                        "Stripping out calibrator refences and neutering range id in port configs...");
+
+                    foreach (var scannerConfig in testCfg.Scanners)
+                    foreach (var portConfig in scannerConfig.PortRanges)
                     {
-                        var scanner = (PressureScanner)sensor;
-                        var model = scanner.Model;
-                        var serial = scanner.SerialNo;
-                        var id = model + "_" + serial;
-
-                        if (restore.Contains(id))
-                            RestoreOriginalCoefficients(caltasks.Directories.AsReceivedPath, scanner);
+                        portConfig.RangeId = 1;
+                        portConfig.CalibratorId = "unknown";
                     }
+
+                    testCfg.Save(caltasks.Directories.Logpath, "_manual");
+                }
+                else
+                {
+                    testCfg.Save(caltasks.Directories.Logpath);
+                }
+
+                Logger.LogLine(LogLevel.Info, nameof(Main), "\n" + testCfg.List());
+
+                calMarshaller = caltasks.DoCalibrate
+                    ? marshallerFactory.CreateCalibrationMarshaller(testCfg, caltasks.MultiTemp, caltasks.Manual)
+                    : null;
+                valMarshaller = caltasks.DoValidate
+                    ? marshallerFactory.CreateValidationMarshaller(testCfg, caltasks.MultiTemp, true, caltasks.Manual)
+                    : null;
+
+                if (caltasks.DoCalibrate && calMarshaller != null)
+                {
+                    status ??= new UiEvents(connection);
+
+                    try
+                    {
+                        calMarshaller.InitializeDevices();
+                        await CalProcess(calMarshaller, caltasks.Directories, cancelationTokenSource.Token);
+                    }
+                    catch (Exception e)
+                    {
+                        Logger.LogLine(LogLevel.Info, nameof(Main), "CalProcess exited early: " + e.Message);
+                    }
+                }
+
+                if (caltasks.DoValidate && valMarshaller != null)
+                {
+                    status ??= new UiEvents(connection);
+                    try
+                    {
+                        valMarshaller.InitializeDevices();
+                        await ValProcess(valMarshaller, caltasks.Directories, cancelationTokenSource.Token);
+                    }
+                    catch (Exception e)
+                    {
+                        Logger.LogLine(LogLevel.Info, nameof(Main), "ValProcess exited early: " + e.Message);
+                    }
+                }
+
+                //only when doing a full cal & validate might the user be prompted to re-test a device
+                if (caltasks.DoCalibrate && caltasks.DoValidate)
+                {
+                    status ??= new UiEvents(connection);
+                    Status.Update(nameof(Main), new FinishedStatusEvent());
+                    var restore = await PostProcess.WaitForTestResponseAsync(cancelationTokenSource.Token);
+
+                    if (valMarshaller != null)
+                        foreach (var sensor in valMarshaller.Devices)
+                        {
+                            var scanner = (PressureScanner)sensor;
+                            var model = scanner.Model;
+                            var serial = scanner.SerialNo;
+                            var id = model + "_" + serial;
+
+                            if (restore.Contains(id))
+                                RestoreOriginalCoefficients(caltasks.Directories.AsReceivedPath, scanner);
+                        }
                 
+                }
+
+                RestoreOriginalSettings(caltasks.Directories.AsReceivedPath, valMarshaller);
+
+                Logger.LogLine(LogLevel.Info, nameof(Main), "Calibration complete");
             }
-
-            RestoreOriginalSettings(caltasks.Directories.AsReceivedPath, valMarshaller);
-
-            Logger.LogLine(LogLevel.Info, nameof(Main), "Calibration complete");
-            logger.close();
+            finally
+            {
+                logger.close();
+            }
         });
 
         connection.On<string, string>("easyConfig", ip =>
@@ -340,7 +346,7 @@ public class Program
 
     private static void GetOriginalSettings(string asReceivedPath, List<ScannerConfig> targets)
     {
-        var client = new HttpClient();
+        using var client = new HttpClient();
 
         Logger.LogLine(LogLevel.Info, nameof(Main), "Getting Original Settings");
 
