@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using System.Globalization;
 
 namespace CalValLib;
 
@@ -10,7 +11,7 @@ public class AbsolutePressModeState : IPressModeState
         if (thisPressure <= 0)
             throw new ArgumentException();
 
-        calibrator.Send(calibrator.ActiveRangeId + "GP " + Math.Abs(thisPressure));
+        calibrator.Send(calibrator.ActiveRangeId + "GP " + Math.Abs(thisPressure).ToString(CultureInfo.InvariantCulture));
         calibrator.Receive();
         ProgressEvent progress = new(this, "Applying " + Math.Round(thisPressure, 4) + " PSI to range " + calibrator.ActiveRangeId + ", waiting for stable");
         
@@ -18,7 +19,7 @@ public class AbsolutePressModeState : IPressModeState
         {
             await calibrator.WaitForStable(timeout, progress, ct);
         }
-        catch
+        catch (TimeoutException)
         {
             Logger.LogLine(LogLevel.Warning, "Calibrator", "Timed out waiting for stable");
         }
@@ -35,7 +36,7 @@ public class AbsolutePressModeState : IPressModeState
         {
             await calibrator.WaitForStable(timeout, progress, ct);
         }
-        catch
+        catch (TimeoutException)
         {
             Logger.LogLine(LogLevel.Warning, "Calibrator", "Timed out waiting for stable");
         }
@@ -43,7 +44,7 @@ public class AbsolutePressModeState : IPressModeState
         calibrator.Send(calibrator.ActiveRangeId + "RP");
         var response = await calibrator.ReceiveAsync();
         var tokens = response.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        double baro = double.Parse(tokens[0]);
+        double baro = double.Parse(tokens[0], CultureInfo.InvariantCulture);
         calibrator.BarometricPressure = baro;
         Logger.LogLine(LogLevel.Info, "Calibrator", "Baro is " + baro.ToString());
 

@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using System.Globalization;
 
 namespace CalValLib;
 
@@ -15,7 +16,7 @@ public class GaugePressModeState : IPressModeState
 
         ProgressEvent progress = new(this, "Applying " + Math.Round(thisPressure, 4) + " PSI to range " + calibrator.ActiveRangeId + ", waiting for stable");
         string gpString = thisPressure < 0 ? "GN" : "GP";
-        calibrator.Send(calibrator.ActiveRangeId + gpString + " " + Math.Abs(thisPressure));
+        calibrator.Send(calibrator.ActiveRangeId + gpString + " " + Math.Abs(thisPressure).ToString(CultureInfo.InvariantCulture));
         calibrator.Receive();
         Logger.LogLine(LogLevel.Info, "Calibrator", "Sending calibrator to " + thisPressure.ToString("0.0000") + " PSI");
 
@@ -23,7 +24,7 @@ public class GaugePressModeState : IPressModeState
         {
             await calibrator.WaitForStable(timeout, progress, ct);
         }
-        catch
+        catch (TimeoutException)
         {
             Logger.LogLine(LogLevel.Warning, "Calibrator", "Timed out waiting for stable");
         }
@@ -41,7 +42,7 @@ public class GaugePressModeState : IPressModeState
         {
             await calibrator.WaitForStable(timeout, progress, ct);
         }
-        catch
+        catch (TimeoutException)
         {
             Logger.LogLine(LogLevel.Warning, "Calibrator", "Timed out waiting for stable");
         }
@@ -55,7 +56,7 @@ public class GaugePressModeState : IPressModeState
         {
             await calibrator.WaitForStable(timeout, progress, ct);
         }
-        catch
+        catch (TimeoutException)
         {
             Logger.LogLine(LogLevel.Warning, "Calibrator", "Timed out waiting for stable");
         }

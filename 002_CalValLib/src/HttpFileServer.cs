@@ -59,6 +59,7 @@ public class HttpFileServer : IFiles
         catch (Exception e)
         {
             Logger.LogLine(LogLevel.Error, name, e.Message);
+            throw;
         }
     }
 }

@@ -24,6 +24,6 @@ public class Insert
 
     public override string ToString()
     {
-        return $"INSERT {(int)RtdADC} {Channel} {ActualPress:0.000000} {(int)(PressADC)}";
+        return FormattableString.Invariant($"INSERT {(int)RtdADC} {Channel} {ActualPress:0.000000} {(int)(PressADC)}");
     }
 }

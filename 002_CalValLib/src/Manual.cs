@@ -24,7 +24,7 @@ public static class Manual
         {
             return await responseHandler.Task.WaitAsync(ct);
         }
-        catch(Exception ex)
+        catch(Exception ex) when (ex is not OperationCanceledException)
         { 
             return ex;
         }

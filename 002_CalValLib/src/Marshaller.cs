@@ -137,6 +137,7 @@ namespace CalValLib {
         public virtual void InitializeDevices() {
             try {
                 foreach(ICalibrator cal in Calibrators) {
+                    ActiveCalibrator = cal;
                     cal.Check();
                 }
             } catch(InvalidConfigurationException ex) {

@@ -51,7 +51,7 @@ namespace CalValLib {
       try {
         Oven.Enable();
       } catch {
-        return;
+        throw;
       }
 
       // Do the first temperature layer (if there is one)

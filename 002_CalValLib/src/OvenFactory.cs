@@ -15,7 +15,7 @@ public class OvenFactory : IOvenFactory
             if (config.Temperatures.DynamicTempDwell)
             {
                 // Get first scanner
-                var cfg = config.Scanners.First();
+                var cfg = config.Scanners.FirstOrDefault();
                 if (cfg is not null)
                 {
                     Logger.LogLine(LogLevel.Info, "OvenFactory", $"DynamicTempDwell requested, using {cfg.Model}_{cfg.SerialNumber} for rtd");
@@ -60,7 +60,7 @@ public class OvenFactory : IOvenFactory
             if (config.Temperatures.DynamicTempDwell)
             {
                 // Get first scanner
-                var cfg = config.Scanners.First();
+                var cfg = config.Scanners.FirstOrDefault();
                 if (cfg is not null)
                 {
                     strat = new AutoDwellStrategy(cfg);
@@ -94,7 +94,7 @@ public class OvenFactory : IOvenFactory
             if (config.Temperatures.DynamicTempDwell)
             {
                 // Get first scanner
-                var cfg = config.Scanners.First();
+                var cfg = config.Scanners.FirstOrDefault();
                 if (cfg is not null)
                 {
                     strat = new AutoDwellStrategy(cfg);

@@ -6,7 +6,7 @@ namespace CalValLib {
     public int NumPoints { get;set; }
     public float Min { get;set; }
     public float Max { get;set; }
-    public bool ZeroPoint = true;
+    public bool ZeroPoint { get;set; } = true;
 
     public string List() {
       return JsonSerializer.Serialize( this );

@@ -56,14 +56,14 @@ public class PortConfig : IConfig {
     }
     //ensure max is not 0
     if ( NPRMax <= 0 ) {
-      throw new ArgumentOutOfRangeException( $"NPR max point must be greater than 0PSI but was {NPRMax}" );
+      throw new ArgumentOutOfRangeException( "NPRMax", $"NPR max point must be greater than 0PSI but was {NPRMax}" );
     }
 
     float calOverdrive = 1.1f;
     float valOverdrive = 1;
 
     //Type setter
-    switch ( Type.ToLower() ) {
+    switch ( ( Type ??= "undefined" ).ToLower() ) {
       case "absolute":
         this.pressType = PressType.Absolute;
         break;

@@ -28,9 +28,12 @@ public class RemoteDevice
 
     public void Connect()
     {
-        // a closed socket cannot connect again, so each connection gets a new one
+        // a closed socket cannot connect again, so each connection gets a new one, and the last one is closed
         if (ownsClient)
+        {
+            client.Close();
             client = new TcpClient();
+        }
         client.Connect(IPAddress.Parse(connection.IpAddress), connection.TcpPort);
     }
 

@@ -64,26 +64,31 @@ namespace CalValLib
             if (!this.Oven.Connected)
                 this.Oven.Connect();
 
-            var scheduledDevices = Devices.
-                Where(dev => dev.MatchesScheduleVal(pressures.Config.Min, pressures.Config.Max)).ToList();
-
-            foreach (var dev in scheduledDevices)
+            try
             {
-                dev.PortRangeEnableVal(pxConfig);
-            }
+                var scheduledDevices = Devices.
+                    Where(dev => dev.MatchesScheduleVal(pressures.Config.Min, pressures.Config.Max)).ToList();
 
-            foreach (var p in pressures)
+                foreach (var dev in scheduledDevices)
+                {
+                    dev.PortRangeEnableVal(pxConfig);
+                }
+
+                foreach (var p in pressures)
+                {
+                    pressures.UpdatePoints();
+                    await this.ActiveCalibrator.GotoPressureAsync(p, 120, ct);
+
+                    await this.DoPressureAsync(p, scheduledDevices, ct);
+
+                    pressures.NextPoint();
+                }
+                pressures.CompletePoints();
+            }
+            finally
             {
-                pressures.UpdatePoints();
-                await this.ActiveCalibrator.GotoPressureAsync(p, 120, ct);
-
-                await this.DoPressureAsync(p, scheduledDevices, ct);
-
-                pressures.NextPoint();
+                this.Oven.Disconnect();
             }
-            pressures.CompletePoints();
-
-            this.Oven.Disconnect();
         }
 
         public override Task ProcessDataAsync() => throw new NotSupportedException();

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Globalization;
 
 namespace CalValLib
 {
@@ -57,34 +58,40 @@ namespace CalValLib
             if (!this.Connected)
                 this.Connect();
 
-            if (this.IsRunning && Temperatures != null)
+            try
             {
-                while (true)
+                if (this.IsRunning && Temperatures != null)
                 {
-                    SetPoint(temp);
-                    await Delayer.Delay(TimeSpan.FromSeconds(1));
-                    Send(Commands.GetPoint);
-
-                    try
+                    while (true)
                     {
-                        if (float.Parse(await ReceiveLineAsync(1000)) == temp)
+                        SetPoint(temp);
+                        await Delayer.Delay(TimeSpan.FromSeconds(1), ct);
+                        Send(Commands.GetPoint);
+
+                        try
                         {
-                            Logger.LogLine(LogLevel.Info, "Oven", "Temp point set successfully!");
-                            break;
+                            if (float.Parse(await ReceiveLineAsync(1000), CultureInfo.InvariantCulture) == temp)
+                            {
+                                Logger.LogLine(LogLevel.Info, "Oven", "Temp point set successfully!");
+                                break;
+                            }
+                        }
+                        catch (Exception ex) 
+                        { 
+                            Logger.LogLine(LogLevel.Warning, "Oven", ex.Message);
                         }
                     }
-                    catch (Exception ex) 
-                    { 
-                        Logger.LogLine(LogLevel.Warning, "Oven", ex.Message);
-                    }
-                }
 
-                progress.Report(0);
-                await this.Strategy.DwellAsync(dwellMinutes, progress, this, ct);
+                    progress.Report(0);
+                    await this.Strategy.DwellAsync(dwellMinutes, progress, this, ct);
+                }
+                else
+                    throw new InvalidOperationException();
+            }
+            finally
+            {
                 this.Disconnect();
             }
-            else
-                throw new InvalidOperationException();
         }
 
         public override async Task<double> GetAveragedTempAsync(int numaverages, CancellationToken ct)
@@ -101,7 +108,7 @@ namespace CalValLib
                 {
                     var recv = await ReceiveLineAsync(1000);
                     Logger.LogLine(LogLevel.Debug, "Oven", $"recv={recv}");
-                    var val = double.Parse(recv);
+                    var val = double.Parse(recv, CultureInfo.InvariantCulture);
                     readings.Add(val);
                     await Delayer.Delay(TimeSpan.FromSeconds(1));
                 }

@@ -35,4 +35,25 @@ public class DynamicTempDwellJob
         Assert.Equal("SET EU 0", sent[sent.IndexOf("SCAN") - 1]);
         oven.Disable();
     }
+
+    private class BrokenRtd : IRtd
+    {
+        public Task<double[]> GetAveragedRtdCountsAsync(CancellationToken ct) => throw new IOException("no answer");
+        public void Enable() { }
+        public void Disable() { }
+    }
+
+    [Fact]
+    public async Task ADwellWhoseRtdFailsEndsAtItsTime()
+    {
+        var config = JsonSerializer.Deserialize<TestConfig>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "configs", "dynamic-dwell.json")))!;
+        var oven = new OvenFactory().CreateOven(config, new FakeDevice(_ => null), new RecordingDelayer());
+        var strategy = ((AutomaticOven)oven).Strategy;
+        strategy.GetType().GetField("delayer", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(strategy, new RecordingDelayer());
+        strategy.GetType().GetField("rtd", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(strategy, new BrokenRtd());
+
+        var dwell = Task.Run(() => strategy.DwellAsync(1, new ProgressEvent(this, "dwell"), oven, CancellationToken.None));
+        Assert.Same(dwell, await Task.WhenAny(dwell, Task.Delay(TimeSpan.FromSeconds(10))));
+        await dwell;
+    }
 }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
@@ -159,6 +160,36 @@ public class CalibratorRules
     }
 
     [Fact]
+    public async Task AWaitForStableThatTimesOutGoesOnButOneThatIsCancelledStopsTheStep()
+    {
+        var device = new FakeDevice(line => line == "STABLE?" ? "NO" : "OK");
+        var calibrator = new HybridCalibrator(new CalibratorConfig(), new RecordingDelayer(), device, null!);
+        calibrator.Connect();
+
+        await calibrator.GotoZeroAsync(1, default);
+        Assert.Contains("MEASURE", device.Sent);
+
+        device.Sent.Clear();
+        var stopped = new CancellationToken(true);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => calibrator.GotoPressureAsync(5, 10, stopped));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => calibrator.GotoZeroAsync(10, stopped));
+        Assert.DoesNotContain("MEASURE", device.Sent);
+    }
+
+    [Fact]
+    public async Task TheBarometricPressureIsReadAndSentWithAPointWhateverTheLocale()
+    {
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        var calibrator = new AbsoluteCalibrator(new CalibratorConfig(), new RecordingDelayer(), new FakeDevice(line => line == "STABLE?" ? "YES" : line == "1RP" ? "14.50000 psi" : "OK"), null!);
+        var device = new FakeDevice(line => line == "STATUS" ? "READY" : null);
+        calibrator.Connect();
+
+        await calibrator.GotoZeroAsync(10, default);
+        await new AbsolutePressureScanner(new ScannerConfig(), device, new RecordingDelayer()).CalzAsync(default, calibrator.BarometricPressure);
+        Assert.Equal("MCALB 14.5", device.Sent[0]);
+    }
+
+    [Fact]
     public void TheFactoryPicksTheCalibratorForTheScannersTypes()
     {
         var json = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "configs", "hybrid-vacuum.json"));
@@ -271,13 +302,28 @@ public class TemperatureRules
     public async Task AWatlowSetsItsPointAgainUntilItReadsItBack()
     {
         var readBack = new Queue<string>(new[] { "20", "30" });
-        var device = new FakeDevice(line => line == "SETP1?" ? readBack.Dequeue() : null);
+        var device = new FakeDevice(line => line == "SETP1?" ? readBack.Count > 0 ? readBack.Dequeue() : "20" : null);
         var oven = new OvenFactory().CreateOven(OvenConfig("Watlow 942"), device, new RecordingDelayer());
         oven.ScheduleSet(new PointsConfig { NumPoints = 1, Min = 30, Max = 30 });
         oven.Enable();
 
         await oven.GotoTempAsync(30, 1, default);
         Assert.Equal(new[] { "RUNM", "SETP1, 30", "SETP1?", "SETP1, 30", "SETP1?" }, device.Sent);
+
+        // one that never reads its point back sets it again until the run is stopped
+        using var stop = new CancellationTokenSource(TimeSpan.FromMilliseconds(200));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Task.Run(() => oven.GotoTempAsync(40, 1, stop.Token)).WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+
+    [Fact]
+    public async Task AnOvenThatCannotBeEnabledEndsTheCollection()
+    {
+        var config = OvenConfig("Thermotron");
+        var marshaller = new MarshallerFactory().CreateValidationMarshaller(config, true, true, false);
+        // the oven does not acknowledge its start command
+        ((MultiTempMarshaller)marshaller).Oven = new OvenFactory().CreateOven(config, new FakeDevice(_ => null), new RecordingDelayer());
+
+        await Assert.ThrowsAsync<IOException>(() => marshaller.CollectDataAsync(default));
     }
 }
 
@@ -336,5 +382,60 @@ public class ErrorPaths
         {
             Error.UpdateReceived -= collect;
         }
+    }
+
+    [Fact]
+    public async Task ABarometricPressureTypedInThatIsNoNumberStopsTheZero()
+    {
+        var device = new FakeDevice(line => line == "STATUS" ? "READY" : null);
+        var answered = Manual.responseHandler;
+        var zero = new AbsoluteZeroer().Do(new ManualCalibrator(new CalibratorConfig()), [new AbsolutePressureScanner(new ScannerConfig(), device)], default);
+        // the vent is confirmed, then the pressure typed in
+        foreach (var answer in new[] { "", "fourteen" })
+        {
+            while (Manual.responseHandler == answered)
+                await Task.Delay(10);
+            answered = Manual.responseHandler;
+            Manual.SetResponseHandler(answer);
+        }
+
+        await Assert.ThrowsAsync<FormatException>(() => zero);
+        Assert.Empty(device.Sent);
+    }
+}
+
+public class DeviceConnectionRules
+{
+    [Fact]
+    public async Task ALineThatTheDeviceCutsShortIsAnError()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var reads = new Func<CalValLib.TcpClient, Task>[] { c => Task.Run(() => c.ReceiveLine()), c => Task.Run(() => c.ReceiveLine(5000)), c => Task.Run(() => c.ReceiveLineAsync()) };
+        foreach (var read in reads)
+        {
+            var client = new CalValLib.TcpClient();
+            client.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+            using (var device = listener.AcceptTcpClient())
+                device.GetStream().Write("DSA>"u8);
+            await Assert.ThrowsAsync<EndOfStreamException>(() => read(client).WaitAsync(TimeSpan.FromSeconds(10)));
+            client.Close();
+        }
+        listener.Stop();
+    }
+
+    [Fact]
+    public async Task AFileThatTheScannerDoesNotServeIsAFailedDownload()
+    {
+        var json = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "configs", "field-gauge.json")).Replace("127.0.0.", "127.0.202.");
+        using var bench = new Bench.BenchDevices(JsonSerializer.Deserialize<TestConfig>(json)!, [0], 14.5, TextWriter.Null);
+        var folder = Directory.CreateTempSubdirectory("calexpress").FullName;
+        IFiles files = new HttpFileServer("127.0.202.2", "DSA3217");
+
+        await files.DownloadAsync(folder, "Dsa.cfg");
+        // no Fc file until the scanner saves one; a file that is there already is not written over
+        await Assert.ThrowsAsync<HttpRequestException>(() => files.DownloadAsync(folder, "Fc_101.cfg"));
+        await Assert.ThrowsAsync<IOException>(() => files.DownloadAsync(folder, "Dsa.cfg"));
+        Directory.Delete(folder, true);
     }
 }

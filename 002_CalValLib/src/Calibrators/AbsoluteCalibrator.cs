@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using System.Threading;
+using System.Globalization;
 
 namespace CalValLib
 {
@@ -74,7 +75,7 @@ public class AbsoluteCalibrator : Calibrator, ICalibrator
     {
         if (thisPressure > 0)
         {
-            Send($"{ActiveRangeId}GP {Math.Abs(thisPressure)}");
+            Send(FormattableString.Invariant($"{ActiveRangeId}GP {Math.Abs(thisPressure)}"));
             Receive();
 
             ProgressEvent e = new(this, $"Applying {Math.Round(thisPressure, 4)} PSI to range {ActiveRangeId}, waiting for stable");
@@ -82,7 +83,7 @@ public class AbsoluteCalibrator : Calibrator, ICalibrator
             {
                 await WaitForStable(timeout, e, ct);
             }
-            catch
+            catch (TimeoutException)
             {
                 Logger.LogLine(LogLevel.Warning, "Calibrator", "Timed out waiting for stable");
             }
@@ -103,14 +104,14 @@ public class AbsoluteCalibrator : Calibrator, ICalibrator
             {
                 await WaitForStable(timeout, waitMessage, ct);
             }
-            catch
+            catch (TimeoutException)
             {
                 Logger.LogLine(LogLevel.Warning, "Calibrator", "Timed out waiting for stable");
             }
 
         Send($"{ActiveRangeId}RP");
         string tmp = await ReceiveAsync( );
-        double byot = Convert.ToDouble( tmp.Split( ' ', StringSplitOptions.RemoveEmptyEntries)[ 0 ] );
+        double byot = Convert.ToDouble( tmp.Split( ' ', StringSplitOptions.RemoveEmptyEntries)[ 0 ], CultureInfo.InvariantCulture );
         
         BarometricPressure = byot;
         Logger.LogLine(LogLevel.Info, "Calibrator", "Baro is " + byot.ToString());

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace CalValLib
 {
@@ -26,31 +27,36 @@ namespace CalValLib
         public void AutofillConfig()
         {
             dev.Connect();
-            dev.Send("LIST ID");
-            string response = dev.Receive();
-
-            foreach (string line in response.Split("\r\n", StringSplitOptions.RemoveEmptyEntries))
+            try
             {
-                // each line will be a serial#, model, portrange results
-                string[] tokens = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                dev.Send("LIST ID");
+                string response = dev.Receive();
 
-                switch (tokens[ 0 ])
+                foreach (string line in response.Split("\r\n", StringSplitOptions.RemoveEmptyEntries))
                 {
-                    case "SN":
-                        SerialNumber = Convert.ToUInt32(tokens[ 1 ]);
-                        break;
+                    // each line will be a serial#, model, portrange results
+                    string[] tokens = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
 
-                    case "MODEL":
-                        Model = tokens[ 1 ];
-                        break;
+                    switch (tokens[ 0 ])
+                    {
+                        case "SN":
+                            SerialNumber = Convert.ToUInt32(tokens[ 1 ]);
+                            break;
 
-                    case "NPR":
-                        AutofillPortRanges(tokens);
-                        break;
+                        case "MODEL":
+                            Model = tokens[ 1 ];
+                            break;
+
+                        case "NPR":
+                            AutofillPortRanges(tokens);
+                            break;
+                    }
                 }
             }
-
-            dev.Disconnect();
+            finally
+            {
+                dev.Disconnect();
+            }
         }
 
         private void AutofillPortRanges(string[] tokens)
@@ -60,12 +66,12 @@ namespace CalValLib
             PressType type = PressTypeFromModel(Model);
             uint channels = NumChannelsFromModel(Model, isDualRange);
 
-            PortRanges.Add(new PortConfig(Convert.ToSingle(tokens[2]), Convert.ToSingle(tokens[1]), type.ToString()));
+            PortRanges.Add(new PortConfig(Convert.ToSingle(tokens[2], CultureInfo.InvariantCulture), Convert.ToSingle(tokens[1], CultureInfo.InvariantCulture), type.ToString()));
             PortRanges[0].NumChannels = channels;
 
             if (isDualRange)
             {
-                PortRanges.Add(new PortConfig(Convert.ToSingle(tokens[4]), Convert.ToSingle(tokens[3]), type.ToString()));
+                PortRanges.Add(new PortConfig(Convert.ToSingle(tokens[4], CultureInfo.InvariantCulture), Convert.ToSingle(tokens[3], CultureInfo.InvariantCulture), type.ToString()));
                 PortRanges[1].NumChannels = channels;
                 PortRanges[1].BaseChannel = channels + 1;
             }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Threading;
 using System.Diagnostics;
+using System.Globalization;
 
 namespace CalValLib
 {
@@ -150,26 +151,32 @@ namespace CalValLib
                 Connect();
 		    }
 
-            if ( IsRunning && Temperatures != null )
+            try
             {
-                SetPoint(temp);
+                if ( IsRunning && Temperatures != null )
+                {
+                    SetPoint(temp);
 
-                string prompt = await ReceiveLineAsync(0);
-                Logger.LogLine(LogLevel.Debug, "Oven", "got prompt=" + prompt);
-                await delayer.Delay(TimeSpan.FromMilliseconds(500));
+                    string prompt = await ReceiveLineAsync(0);
+                    Logger.LogLine(LogLevel.Debug, "Oven", "got prompt=" + prompt);
+                    await delayer.Delay(TimeSpan.FromMilliseconds(500));
+                }
+                else
+                {
+                    throw new InvalidOperationException();
+                }
+
+                progress.Report(0);
+                await strategy.DwellAsync(dwellMinutes, progress, this, ct);
             }
-            else
+            finally
             {
-                throw new InvalidOperationException();
+                Disconnect();
             }
-
-            progress.Report(0);
-            await strategy.DwellAsync(dwellMinutes, progress, this, ct);
-            Disconnect();
         }
        internal void SetPoint(float temp)
         {
-            Send($"{commands.SetPoint} {temp}");
+            Send(FormattableString.Invariant($"{commands.SetPoint} {temp}"));
         }
 
         /// <summary>
@@ -191,7 +198,7 @@ namespace CalValLib
                 {
                     string? recv = await ReceiveLineAsync(0);
                     Logger.LogLine(LogLevel.Debug, "Oven", "recv=" + recv);
-                    double reading = double.Parse(recv.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries)[ 0 ]);
+                    double reading = double.Parse(recv.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries)[ 0 ], CultureInfo.InvariantCulture);
                     readings.Add(reading);
 
                     await delayer.Delay(TimeSpan.FromSeconds(1));
@@ -245,9 +252,15 @@ namespace CalValLib
         {
             Status.Update(this, new OvenStatusEvent(Name, "active"));
             Connect();
-            CheckMode();
-            Disconnect();
-            Status.Update(this, new OvenStatusEvent(Name, "inactive"));
+            try
+            {
+                CheckMode();
+            }
+            finally
+            {
+                Disconnect();
+                Status.Update(this, new OvenStatusEvent(Name, "inactive"));
+            }
         }
     }
 }

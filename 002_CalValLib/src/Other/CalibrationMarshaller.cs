@@ -67,24 +67,30 @@ public class CalibrationMarshaller : MultiTempMarshaller
         if (!Oven.Connected)
             Oven.Connect();
 
-        List<IScanner> scheduledDevices = Devices.Where(dev => dev.MatchesScheduleCal(pressures.Config.Min, pressures.Config.Max)).ToList();
-        foreach ( var dev in scheduledDevices )
+        try
         {
-                    dev.PortRangeEnableCal(temperatures); // scheduled set point for current temperature only
-        }
+            List<IScanner> scheduledDevices = Devices.Where(dev => dev.MatchesScheduleCal(pressures.Config.Min, pressures.Config.Max)).ToList();
+            foreach ( var dev in scheduledDevices )
+            {
+                        dev.PortRangeEnableCal(temperatures); // scheduled set point for current temperature only
+            }
 
-        foreach (float pressure in pressures)
+            foreach (float pressure in pressures)
+            {
+                pressures.UpdatePoints();
+
+                await ActiveCalibrator.GotoPressureAsync(pressure, 120, ct);
+                await DoPressureAsync(pressure, scheduledDevices, ct);
+
+                pressures.NextPoint();
+            }
+
+            pressures.CompletePoints();
+        }
+        finally
         {
-            pressures.UpdatePoints();
-
-            await ActiveCalibrator.GotoPressureAsync(pressure, 120, ct);
-            await DoPressureAsync(pressure, scheduledDevices, ct);
-
-            pressures.NextPoint();
+            Oven.Disconnect();
         }
-
-        pressures.CompletePoints();
-        Oven.Disconnect();
     }
 
     public override async Task ProcessDataAsync()

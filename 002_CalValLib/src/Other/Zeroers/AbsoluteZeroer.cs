@@ -31,7 +31,7 @@ public class AbsoluteZeroer : DefaultZeroer
                 catch (Exception ex)
                 {
                     Logger.LogLine(LogLevel.Error, "ManualZeroer", ex.ToString());
-                    baro = 0;
+                    throw;
                 }
             }
             else

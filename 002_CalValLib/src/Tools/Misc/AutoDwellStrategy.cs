@@ -63,6 +63,7 @@ namespace CalValLib
                     Logger.LogLine(LogLevel.Info, "Oven", ex.Message);
                     rtd.Disable( );
                     ct.ThrowIfCancellationRequested();
+                    remaining = (int)endTime.Subtract(DateTime.Now).TotalMinutes;
                 }
             }
 

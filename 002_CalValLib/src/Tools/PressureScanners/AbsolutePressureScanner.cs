@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Globalization;
 
 namespace CalValLib
 { 
@@ -25,7 +26,7 @@ public class AbsolutePressureScanner : PressureScanner, IScanner
    }
     public override async Task CalzAsync(CancellationToken ct, double baro)
     {
-        Send("MCALB " + baro.ToString());
+        Send("MCALB " + baro.ToString(CultureInfo.InvariantCulture));
 
         // the scanner can be slow to answer, so wait for it to report ready
         await WaitForReady(15, ct);

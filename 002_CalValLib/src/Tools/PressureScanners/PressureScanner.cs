@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using System.Xml.Serialization;
 
@@ -144,7 +145,7 @@ public class PressureScanner : RemoteDevice, IScanner
         } while (lines.Length < Marshaller.NUMAVG);
 
         // FRAME <number> <pressure of each channel> <temperature of each channel>
-        var values = lines.Select(l => l.Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(2).Select(double.Parse).ToArray()).ToList();
+        var values = lines.Select(l => l.Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(2).Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray()).ToList();
         var channels = values[0].Length / 2;
         var average = Enumerable.Range(0, values[0].Length).Select(i => values.Average(v => v[i])).ToArray();
         frame = new ScanFrame(average[..channels], average[channels..]);
@@ -192,10 +193,16 @@ public class PressureScanner : RemoteDevice, IScanner
     {
         Logger.LogLine(LogLevel.Info, "Dev", $"Processing calibration data of {numTemps} temperatures for {Model}_{SerialNo}");
         Connect();
-        await UploadTempTable();
-        await UploadInsertTable();
-        await DownloadLeastSqCoefficients();
-        Disconnect();
+        try
+        {
+            await UploadTempTable();
+            await UploadInsertTable();
+            await DownloadLeastSqCoefficients();
+        }
+        finally
+        {
+            Disconnect();
+        }
     }
 
     /// <summary>
@@ -204,9 +211,15 @@ public class PressureScanner : RemoteDevice, IScanner
     public async Task ProcessFieldCalDataAsync()
     {
         Connect();
-        await UploadInsertTable();
-        await DownloadCoefficientsAsync("FC");
-        Disconnect();
+        try
+        {
+            await UploadInsertTable();
+            await DownloadCoefficientsAsync("FC");
+        }
+        finally
+        {
+            Disconnect();
+        }
     }
 
     // the scanner fits the uploaded tables by least squares and answers with the coefficients

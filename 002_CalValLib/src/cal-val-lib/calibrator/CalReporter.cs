@@ -21,8 +21,9 @@ namespace CalValLib
                     writer.Flush();
                 }
             }
-            catch
+            catch (Exception e)
             {
+                Logger.LogLine(LogLevel.Error, GetType().Name, e.Message);
             }
         }
 

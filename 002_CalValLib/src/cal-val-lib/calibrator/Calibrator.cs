@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Threading;
 using System;
+using System.Globalization;
 
 namespace CalValLib
 {
@@ -82,7 +83,7 @@ namespace CalValLib
             {
                 var progress = new ProgressEvent(this, $"Applying {Math.Round(thisPressure, 4)} PSI to range {ActiveRangeId}, waiting for stable");
                 string gaugeDiffSign = thisPressure < 0 ? "GN" : "GP";
-                string cmd = $"{ActiveRangeId}{gaugeDiffSign} {Math.Abs(thisPressure)}";
+                string cmd = FormattableString.Invariant($"{ActiveRangeId}{gaugeDiffSign} {Math.Abs(thisPressure)}");
                 Logger.LogLine(LogLevel.Info, "Calibrator", $"Sending command: {cmd}");
 
                 Send($"{cmd}");
@@ -93,7 +94,7 @@ namespace CalValLib
                 {
                     await WaitForStable(timeout, progress, ct);
                 }
-                catch
+                catch (TimeoutException)
                 {
                     Logger.LogLine(LogLevel.Warning, "Calibrator", $"Timed out waiting for stable");
                 }
@@ -110,7 +111,7 @@ namespace CalValLib
             {
                 await WaitForStable(timeout, progress, ct);
             }
-            catch
+            catch (TimeoutException)
             {
                 Logger.LogLine(LogLevel.Warning, "Calibrator", $"Timed out waiting for stable");
             }
@@ -121,7 +122,7 @@ namespace CalValLib
                 progress.Msg = $"Trapping range {ActiveRangeId}, waiting for stable";
                 await WaitForStable(timeout, progress, ct);
             }
-            catch
+            catch (TimeoutException)
             {
                 Logger.LogLine(LogLevel.Warning, "Calibrator", $"Timed out waiting for stable");
             }
@@ -237,7 +238,7 @@ namespace CalValLib
                 {
                     await WaitForStable(120, progress, ct);
                 }
-                catch
+                catch (TimeoutException)
                 {
                     Logger.LogLine(LogLevel.Warning, "Calibrator", $"Timed out waiting for stable");
                 }
@@ -261,7 +262,7 @@ namespace CalValLib
                 Send($"{ActiveRangeId}RP");
                 var rp_string = await ReceiveAsync();
                 var rp_tokens = rp_string.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                var pression = double.Parse(rp_tokens[0]);
+                var pression = double.Parse(rp_tokens[0], CultureInfo.InvariantCulture);
                 actual_pr_list.Add(pression);
                 await Delayer.Delay(TimeSpan.FromSeconds(1));
             }
@@ -406,7 +407,15 @@ namespace CalValLib
                 attrs = new MensorCpcHwAttrs(resp);
             }
 
-            FirstRange();
+            try
+            {
+                FirstRange();
+            }
+            catch (IndexOutOfRangeException)
+            {
+                Disconnect();
+                throw;
+            }
             while (true)
             {
                 MensorCpcChannelAttrs calDevice = activeChannel == "A" ? attrs.chanA : attrs.chanB;

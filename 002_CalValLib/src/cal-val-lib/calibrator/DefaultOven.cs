@@ -54,20 +54,25 @@ namespace CalValLib
                 Connect();
             }
 
-            if(IsRunning && Temperatures != null)
+            try
             {
-                SetPoint(temp);
-                await Delayer.Delay(TimeSpan.FromMilliseconds(500));
-            }
-            else
-            {
-                throw new InvalidOperationException();
-            }
-            progress.Report(0);
+                if(IsRunning && Temperatures != null)
+                {
+                    SetPoint(temp);
+                    await Delayer.Delay(TimeSpan.FromMilliseconds(500));
+                }
+                else
+                {
+                    throw new InvalidOperationException();
+                }
+                progress.Report(0);
 
-            await Strategy.DwellAsync(dwellMinutes, progress, this, ct);
-            
-            Disconnect();
+                await Strategy.DwellAsync(dwellMinutes, progress, this, ct);
+            }
+            finally
+            {
+                Disconnect();
+            }
             Logger.LogLine(LogLevel.Info, Name, $"{Name} is disconnected");
         }
 

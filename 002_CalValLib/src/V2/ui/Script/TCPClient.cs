@@ -41,8 +41,8 @@ public class TcpClient : ITcpClient
         if (stream != null)
         {
             stream.Close();
-            _tcpClient.Close();
         }
+        _tcpClient.Close();
     }
 
     public void SendString(string buf)
@@ -122,6 +122,7 @@ public class TcpClient : ITcpClient
             do
             {
                 int i = stream.Read(bytes, 0, bytes.Length);
+                if (i == 0) throw new EndOfStreamException("The device closed the connection");
                 receive += Encoding.ASCII.GetString(bytes, 0, i);
             } while (!receive.Contains('\r')); 
 
@@ -144,6 +145,7 @@ public class TcpClient : ITcpClient
                 {
                 // wait for '\r' at end of string
                     int i = stream.Read(bytes, 0, bytes.Length);
+                    if (i == 0) throw new EndOfStreamException("The device closed the connection");
                     received += Encoding.ASCII.GetString(bytes, 0, i);
                     // look for a '\r' to return 
                     // if not, the read timeout will throw an IOEXCEPTION
@@ -176,6 +178,7 @@ public class TcpClient : ITcpClient
             {
                 // wait for '\r' at end of string
                 int i = await stream.ReadAsync(bytes, 0, bytes.Length);
+                if (i == 0) throw new EndOfStreamException("The device closed the connection");
                 received += Encoding.ASCII.GetString(bytes, 0, i);
             } while (!received.Contains('\r'));
 

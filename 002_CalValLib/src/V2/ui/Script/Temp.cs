@@ -37,5 +37,5 @@ public class Temp
 		RtdADC = rtd;
 	}
 
-	public override string ToString() => $"TEMP {Channel} {TempNdx} {ActualTemp:0.0000} {(int)RtdADC}";
+	public override string ToString() => FormattableString.Invariant($"TEMP {Channel} {TempNdx} {ActualTemp:0.0000} {(int)RtdADC}");
 }

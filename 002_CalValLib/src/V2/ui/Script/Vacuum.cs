@@ -26,6 +26,7 @@ public class Vacuum : RemoteDevice, IVacuum
     public Vacuum(VacuumConfig config, ITcpClient client) : base(config.Connection, client)
     {
         Name = config.Name;
+        DwellSeconds = config.DwellSeconds;
         commands.Start = config.Commands.Start;
         commands.Stop = config.Commands.Stop;
         IsManual = config.isManual;
@@ -39,15 +40,21 @@ public class Vacuum : RemoteDevice, IVacuum
         Connect();
         if(Connected)
         {
-            if(!IsManual)
+            try
             {
-                //Turn on the vacuum
-                Send(commands.Start??"");
-                //Ack
-                ReceiveLine();
+                if(!IsManual)
+                {
+                    //Turn on the vacuum
+                    Send(commands.Start??"");
+                    //Ack
+                    ReceiveLine();
+                }
+                IsRunning = true;
             }
-            IsRunning = true;
-            Disconnect();
+            finally
+            {
+                Disconnect();
+            }
         }
         else
         {
@@ -63,15 +70,21 @@ public class Vacuum : RemoteDevice, IVacuum
         Connect();
         if(Connected)
         {
-            if(!IsManual)
+            try
             {
-                //Turn off the vacuum
-                Send(commands.Stop??"");
-                //Ack
-                ReceiveLine();
+                if(!IsManual)
+                {
+                    //Turn off the vacuum
+                    Send(commands.Stop??"");
+                    //Ack
+                    ReceiveLine();
+                }
+                IsRunning = false;
             }
-            IsRunning = false;
-            Disconnect();
+            finally
+            {
+                Disconnect();
+            }
         }
         else
         {
