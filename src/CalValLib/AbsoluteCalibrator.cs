@@ -111,10 +111,10 @@ public class AbsoluteCalibrator : Calibrator, ICalibrator
 
         Send($"{ActiveRangeId}RP");
         string tmp = await ReceiveAsync( );
-        double byot = Convert.ToDouble( tmp.Split( ' ', StringSplitOptions.RemoveEmptyEntries)[ 0 ], CultureInfo.InvariantCulture );
+        double baro = Convert.ToDouble( tmp.Split( ' ', StringSplitOptions.RemoveEmptyEntries)[ 0 ], CultureInfo.InvariantCulture );
         
-        BarometricPressure = byot;
-        Logger.LogLine(LogLevel.Info, "Calibrator", "Baro is " + byot.ToString());
+        BarometricPressure = baro;
+        Logger.LogLine(LogLevel.Info, "Calibrator", "Baro is " + baro.ToString());
     }
 }
 }

@@ -62,7 +62,7 @@ public class CalibrationMarshaller : MultiTempMarshaller
     /// </summary>
     public override async Task DoScheduleAsync(PressureSchedule pressures, List<IScanner> Devices, CancellationToken ct)
     {
-        PointsConfig temperatures = pressures.Config;
+        PointsConfig points = pressures.Config;
 
         if (!Oven.Connected)
             Oven.Connect();
@@ -72,7 +72,7 @@ public class CalibrationMarshaller : MultiTempMarshaller
             List<IScanner> scheduledDevices = Devices.Where(dev => dev.MatchesScheduleCal(pressures.Config.Min, pressures.Config.Max)).ToList();
             foreach ( var dev in scheduledDevices )
             {
-                        dev.PortRangeEnableCal(temperatures); // scheduled set point for current temperature only
+                        dev.PortRangeEnableCal(points); // scheduled set point for current temperature only
             }
 
             foreach (float pressure in pressures)

@@ -262,8 +262,8 @@ namespace CalValLib
                 Send($"{ActiveRangeId}RP");
                 var rp_string = await ReceiveAsync();
                 var rp_tokens = rp_string.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                var pression = double.Parse(rp_tokens[0], CultureInfo.InvariantCulture);
-                actual_pr_list.Add(pression);
+                var pressure = double.Parse(rp_tokens[0], CultureInfo.InvariantCulture);
+                actual_pr_list.Add(pressure);
                 await Delayer.Delay(TimeSpan.FromSeconds(1));
             }
             Logger.LogLine(LogLevel.Info, Name, "Actual RP results:\n" + (string.Join("\n", actual_pr_list)));
@@ -349,9 +349,9 @@ namespace CalValLib
 
         bool toggleChannel(int currNdx, int activeRangeNdx)
         {
-            bool isToggleAEst = ((currNdx < 2) && (activeRangeNdx >= 2));
-            bool isToggleESTA = ((currNdx >= 2) && (activeRangeNdx < 2));
-            return (isToggleAEst || isToggleESTA);
+            bool isToggleAToB = ((currNdx < 2) && (activeRangeNdx >= 2));
+            bool isToggleBToA = ((currNdx >= 2) && (activeRangeNdx < 2));
+            return (isToggleAToB || isToggleBToA);
         }
 
         public virtual void Check()

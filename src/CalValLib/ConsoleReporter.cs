@@ -30,10 +30,10 @@ namespace CalValLib
             }
 
             // Iterate Pressure Ranges
-            foreach (var barg in data.Ranges)
+            foreach (var range in data.Ranges)
             {
                 // Iterate Data Points
-                foreach (var point in barg.Points)
+                foreach (var point in range.Points)
                 {
                     if (Math.Abs(point.PercentFsError) > Math.Abs(error.PercentFsError))
                     {

@@ -52,20 +52,20 @@ namespace CalValLib
             DumpLine(serNo, $"Date,{DateTime.Now.ToShortDateString()}");
             DumpLine(serNo, $"Time,{DateTime.Now.ToShortTimeString()}");
 
-            foreach (var barg in data.Ranges) // iterate EUTs
+            foreach (var range in data.Ranges) // iterate EUTs
             {
                 // Add left column headers
-                NprRows += ($",{barg.Npr}");
-                ErrorRows += ($",{barg.Tolerance}");
+                NprRows += ($",{range.Npr}");
+                ErrorRows += ($",{range.Tolerance}");
             }
             DumpLine(serNo, $"{NprRows}");
             DumpLine(serNo, $"{ErrorRows}");
             DumpLine(serNo, $",Temp,Target,Source,DSA,,Percent");
             DumpLine(serNo, $"Chan,Deg C,Pressure,Pressure,Pressure,Delta,Error");
 
-            foreach (var barg in data.Ranges) // iterate EUTs
+            foreach (var range in data.Ranges) // iterate EUTs
             {
-                foreach (var point in barg.Points) // iterate DataPoints
+                foreach (var point in range.Points) // iterate DataPoints
                 {
                     DumpLine(serNo, point.ToString());
                 }
@@ -84,20 +84,20 @@ namespace CalValLib
             DumpLine(serNo, $"Date,{DateTime.Now.ToShortDateString()}");
             DumpLine(serNo, $"Time,{DateTime.Now.ToShortTimeString()}");
 
-            foreach (var barg in data.Ranges) // iterate EUTs
+            foreach (var range in data.Ranges) // iterate EUTs
             {
                 // Add left column headers
-                NprRows += ($",{barg.Npr}");
-                ErrorRows += ($",{barg.Tolerance}");
+                NprRows += ($",{range.Npr}");
+                ErrorRows += ($",{range.Tolerance}");
             }
             DumpLine(serNo, $"{NprRows}");
             DumpLine(serNo, $"{ErrorRows}");
             DumpLine(serNo, $",Temp,Target,Source,DSA,,Percent");
             DumpLine(serNo, $"Chan,Deg C,Pressure,Pressure,Pressure,Delta,Error");
 
-            foreach (var barg in data.Ranges) // iterate EUTs
+            foreach (var range in data.Ranges) // iterate EUTs
             {
-                foreach (var point in barg.Points) // iterate DataPoints
+                foreach (var point in range.Points) // iterate DataPoints
                 {
                     DumpLine(serNo, point.ToString());
                 }
