@@ -46,15 +46,8 @@ namespace CalValLib
 
         private string CheckMode()
         {
-            try
-            {
-                Send("MODE?");
-                return ReceiveLine();
-            }
-            catch (InvalidOperationException)
-            {
-                throw;
-            }
+            Send("MODE?");
+            return ReceiveLine();
         }
 
         public AutomaticOven(OvenConfig config, IDwellStrategy strategy) : base(config.Connection)

@@ -86,7 +86,7 @@ namespace CalValLib
                 string cmd = FormattableString.Invariant($"{ActiveRangeId}{gaugeDiffSign} {Math.Abs(thisPressure)}");
                 Logger.LogLine(LogLevel.Info, "Calibrator", $"Sending command: {cmd}");
 
-                Send($"{cmd}");
+                Send(cmd);
                 Receive();
                 Logger.LogLine(LogLevel.Info, "Calibrator", $"Sending calibrator to {thisPressure:0.0000} PSI");
 
@@ -227,7 +227,7 @@ namespace CalValLib
             }
         }
 
-        public virtual async Task Vent([System.Runtime.InteropServices.OptionalAttribute]CancellationToken ct)
+        public virtual async Task Vent(CancellationToken ct = default)
         {
             if (Connected)
             {

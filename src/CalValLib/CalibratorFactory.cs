@@ -4,8 +4,7 @@ public class CalibratorFactory : ICalibratorFactory
 {
     public ICalibrator CreateCalibrator(TestConfig config, int calIndex, bool isManual = false)
     {
-        bool manual = isManual;
-        if (!manual)
+        if (!isManual)
         {
             // if there are absolute pressures then we need a hybrid calibrator which includes a hybrid vac
             if (config.HasAbsoluteTargets())

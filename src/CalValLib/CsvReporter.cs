@@ -58,8 +58,8 @@ namespace CalValLib
                 NprRows += ($",{range.Npr}");
                 ErrorRows += ($",{range.Tolerance}");
             }
-            DumpLine(serNo, $"{NprRows}");
-            DumpLine(serNo, $"{ErrorRows}");
+            DumpLine(serNo, NprRows);
+            DumpLine(serNo, ErrorRows);
             DumpLine(serNo, $",Temp,Target,Source,DSA,,Percent");
             DumpLine(serNo, $"Chan,Deg C,Pressure,Pressure,Pressure,Delta,Error");
 
@@ -90,8 +90,8 @@ namespace CalValLib
                 NprRows += ($",{range.Npr}");
                 ErrorRows += ($",{range.Tolerance}");
             }
-            DumpLine(serNo, $"{NprRows}");
-            DumpLine(serNo, $"{ErrorRows}");
+            DumpLine(serNo, NprRows);
+            DumpLine(serNo, ErrorRows);
             DumpLine(serNo, $",Temp,Target,Source,DSA,,Percent");
             DumpLine(serNo, $"Chan,Deg C,Pressure,Pressure,Pressure,Delta,Error");
 

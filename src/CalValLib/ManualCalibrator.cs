@@ -5,8 +5,7 @@ namespace CalValLib {
   public class ManualCalibrator : Calibrator, ICalibrator {
     public ManualCalibrator( CalibratorConfig config ) : base( config ) {
       for ( int i = 0; i < 4; i++ ) {
-        CalRange range = new CalRange( i );
-        ranges[ i ] = range;
+        ranges[ i ] = new CalRange( i );
       }
     }
 

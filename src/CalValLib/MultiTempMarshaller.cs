@@ -48,11 +48,7 @@ namespace CalValLib {
 
       int dwell = (int)initialDwellMinutes;
 
-      try {
-        Oven.Enable();
-      } catch {
-        throw;
-      }
+      Oven.Enable();
 
       // Do the first temperature layer (if there is one)
       foreach ( float nextTemp in Oven.Temperatures ) {

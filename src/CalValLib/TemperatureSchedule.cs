@@ -5,7 +5,7 @@ public class TemperatureSchedule(PointsConfig config, int precision) : Schedule(
     public override void UpdatePoints()
     {
         tempStatus.Temperature!.Point = CurrentNdx + 1; //Starts at 0
-        tempStatus.Temperature!.Value = (float)CurrentValue;
+        tempStatus.Temperature!.Value = CurrentValue;
         Status.Update(this, tempStatus);
     }
     public void CompletePoints()

@@ -256,7 +256,7 @@ public class Program
 
             scanner.AutofillConfig();
 
-            return ((ScannerConfig)scanner).List();
+            return scanner.List();
         });
 
         connection.On("stop", () =>
@@ -358,8 +358,7 @@ public class Program
             Directory.CreateDirectory(targetPath);
             IFiles scanner = new HttpFileServer(t.Connection.IpAddress, t.Model, client);
 
-            var task = scanner.DownloadAsync(targetPath, "Dsa.cfg");
-            actions.Add(task);
+            actions.Add(scanner.DownloadAsync(targetPath, "Dsa.cfg"));
             actions.Add(scanner.DownloadAsync(targetPath, $"Cal_{t.SerialNumber}.cfg"));
             actions.Add(scanner.DownloadAsync(targetPath, $"Fc_{t.SerialNumber}.cfg"));
             actions.Add(scanner.DownloadAsync(targetPath, "Profile.cfg"));
