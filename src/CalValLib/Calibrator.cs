@@ -273,13 +273,13 @@ namespace CalValLib
         public virtual void FirstRange()
         {
             activeRangeNdx = 0;
-            while (activeRangeNdx < 4)
+            while (activeRangeNdx < MAXRANGES)
             {
                 if (ranges[activeRangeNdx].Enabled)
                     break;
                 activeRangeNdx++;
             }
-            if (activeRangeNdx == 4)
+            if (activeRangeNdx == MAXRANGES)
             {
                 activeRangeNdx = 0;
                 throw new IndexOutOfRangeException();
@@ -290,11 +290,11 @@ namespace CalValLib
         public virtual void NextRange()
         {
             var prevRangeNdx = activeRangeNdx;
-            while (++activeRangeNdx < 4 && !ranges[activeRangeNdx].Enabled)
+            while (++activeRangeNdx < MAXRANGES && !ranges[activeRangeNdx].Enabled)
             {
                 // Find next enabled range
             }
-            if (activeRangeNdx == 4)
+            if (activeRangeNdx == MAXRANGES)
             {
                 activeRangeNdx = 0;
                 throw new IndexOutOfRangeException();

@@ -107,9 +107,9 @@ public class FieldCalibrationMarshaller : Marshaller
         foreach(ICalibrator calibrator in Calibrators)
         {
             // 120 seconds of settling for each scan
-            count += (calibrator.NumSchedulePoints * 120);
+            count += (calibrator.NumSchedulePoints * STABLE_DWELL_SECONDS_DEFAULT);
             // 4 scans per second plus a bit fof buffer
-            count += (calibrator.NumSchedulePoints * 16);
+            count += (calibrator.NumSchedulePoints * NUMAVG);
         }
         RemainingSeconds = count;
     }

@@ -136,7 +136,7 @@ namespace CalValLib
 
             foreach (var calibrator in this.Calibrators)
             {
-                this.RemainingSeconds += (calibrator.NumActiveSchedules * 16 * this.RemainingTemps);
+                this.RemainingSeconds += (calibrator.NumActiveSchedules * NUMAVG * this.RemainingTemps);
             }
         }
     }
